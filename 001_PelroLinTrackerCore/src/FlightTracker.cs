@@ -234,9 +234,9 @@ public sealed class FlightTracker
             p.ArrivalLongitude = last.Longitude;
         }
         // Confidence follows the worst severity among all recorded events.
-        p.Confidence = p.Events.Any(e => e.Severity == EventSeverity.Critical) ? ConfidenceLevel.Low
-            : p.Events.Any(e => e.Severity == EventSeverity.Warning) ? ConfidenceLevel.Medium
-            : ConfidenceLevel.High;
+        p.Confidence = p.Events.Any(e => e.Severity == EventSeverity.Critical) ? ConfidenceLevel.Suspicious
+            : p.Events.Any(e => e.Severity == EventSeverity.Warning) ? ConfidenceLevel.ToReview
+            : ConfidenceLevel.Clean;
         return p;
     }
 

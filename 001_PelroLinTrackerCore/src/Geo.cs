@@ -38,6 +38,9 @@ public static class Geo
         return (lat + ToDeg(dLat), lon + ToDeg(dLon));
     }
 
+    /// <summary>A bearing in degrees brought into [0, 360).</summary>
+    public static double NormalizeBearing(double deg) => (deg % 360 + 360) % 360;
+
     public static double ToRad(double deg) => deg * Math.PI / 180.0;
     public static double ToDeg(double rad) => rad * 180.0 / Math.PI;
 }

@@ -52,8 +52,8 @@ public static class MissionGenerator
         var (lat, lon) = Destination(b.Latitude, b.Longitude, distance, bearing);
         // Skips a hospital within 0.5 NM of the scene. If none qualifies, any 'H' site within 30
         // NM is tried.
-        var via = AirportDb.Nearby(lat, lon, 40, IsHospital).FirstOrDefault(h => h.NmFromPos > 0.5);
-        if (via.Item1 == null) via = AirportDb.Nearby(lat, lon, 30, a => a.Type == 'H').FirstOrDefault(h => h.NmFromPos > 0.5);
+        var via = AirportDb.Nearby(lat, lon, 40, IsHospital).FirstOrDefault(h => h.NauticalMiles > 0.5);
+        if (via.Item1 == null) via = AirportDb.Nearby(lat, lon, 30, a => a.Type == 'H').FirstOrDefault(h => h.NauticalMiles > 0.5);
         var airport = via.Item1;
         // A hospital within 1 NM of base counts as the base itself, so the flight just returns.
         if (airport != null && Geo.DistanceNm(airport.Latitude, airport.Longitude, b.Latitude, b.Longitude) < 1) airport = null;
@@ -73,7 +73,7 @@ public static class MissionGenerator
     {
         // Hospitals within 2 NM of base are excluded, and at least two are needed for a pickup and
         // a drop-off.
-        var local = AirportDb.Nearby(b.Latitude, b.Longitude, 60, IsHospital).Where(x => x.NmFromPos >= 2).ToList();
+        var local = AirportDb.Nearby(b.Latitude, b.Longitude, 60, IsHospital).Where(x => x.NauticalMiles >= 2).ToList();
         if (local.Count < 2) return null;
         var from = local[rnd.Next(local.Count)].Item1;
         // The drop-off needs a different code and must be 5 NM or more from the pickup. Ordering
@@ -104,7 +104,7 @@ public static class MissionGenerator
         // Only charters may also use 'S' airports.
         Func<Airport, bool> acceptsRunway = type == "Business charter" ? a => a.Type == 'L' || a.Type == 'M' || a.Type == 'S' : a => a.Type == 'L' || a.Type == 'M';
         // Keeps four-character codes between min and max NM.
-        var destinations = AirportDb.Nearby(b.Latitude, b.Longitude, max, acceptsRunway).Where(x => x.NmFromPos >= min && x.Item1.Code.Length == 4).ToList();
+        var destinations = AirportDb.Nearby(b.Latitude, b.Longitude, max, acceptsRunway).Where(x => x.NauticalMiles >= min && x.Item1.Code.Length == 4).ToList();
         if (destinations.Count == 0) return null;
         var (airport, distance) = destinations[rnd.Next(destinations.Count)];
         // The upper bounds are exclusive: cargo 800-8999 kg, charter 2-8, passengers 20-169.

@@ -146,7 +146,7 @@ internal class Program
 
         // No session and no built-in server URL: TRIAL mode.
         // Only when we manage the local company — an explicit remote URL always wins.
-        if (serverClient.Me == null && string.IsNullOrEmpty(AppInfo.DefaultServerUrl))
+        if (serverClient.Me == null && string.IsNullOrEmpty(ServerDefaults.Url))
         {
             // Trial mode only when no server URL is saved or the saved one is the local server.
             if (string.IsNullOrEmpty(serverClient.Session.ServerUrl) || localServer.IsMine(serverClient.Session.ServerUrl))
@@ -167,7 +167,7 @@ internal class Program
         }
 
         var tracker = new TrackerService(store, companyConfig,
-            new XPlaneOptions { BaseUrl = xplaneUrl, Clock = simClock ? ClockSource.Simulator : ClockSource.Computer },
+            new XPlaneOptions { BaseUrl = xplaneUrl, Clock = simClock ? ClockSource.SimRunningTime : ClockSource.Wall },
             log, simulator, null);
 
         // Declared first so the compact-window callback can refer to it; that callback

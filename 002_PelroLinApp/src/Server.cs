@@ -175,7 +175,7 @@ public sealed class ServerClient
         return response as JsonArray ?? [];
     }
 
-    private async Task<JsonObject?> SendAsync(HttpMethod method, string path, JsonNode? body,
+    private async Task<JsonObject?> SendAsync(HttpMethod method, string path, JsonNode? body = null,
         string? token = "session", string? serverOverride = null)
     {
         // The default "session" is a marker that means "use the saved token" and must stay equal

@@ -247,10 +247,10 @@ public sealed class WebServer
     private object SessionView()
     {
         var s = _server.Session;
-        var url = string.IsNullOrEmpty(s.ServerUrl) ? ServerClient.DefaultUrl : s.ServerUrl;
+        var url = string.IsNullOrEmpty(s.ServerUrl) ? ServerDefaults.Url : s.ServerUrl;
         // Signed out while pointing at the local trial server: fall back to the default server address.
-        if (_server.Me == null && _local.IsMine(url) && !string.IsNullOrEmpty(ServerClient.DefaultUrl))
-            url = ServerClient.DefaultUrl;
+        if (_server.Me == null && _local.IsMine(url) && !string.IsNullOrEmpty(ServerDefaults.Url))
+            url = ServerDefaults.Url;
         return new
         {
             signedIn = _server.Me != null,
@@ -332,14 +332,14 @@ public sealed class WebServer
             code = string.IsNullOrEmpty(cref) ? "Charter" : cref.Length > 16 ? cref[..16] : cref;
         }
         var plan = new FlightPlan(code, departure, arrival,
-            via: body["via"]?.GetValue<string>()?.Trim().ToUpperInvariant() is { Length: > 0 } v ? v : null,
-            aircraftName: aircraftName,
-            registration: registration,
-            category: fleetType.Category,
-            charter: charter,
-            pilotLogin: _server.PilotLogin,
-            pilotName: _server.PilotName ?? _server.PilotLogin,
-            landingZones: zones);
+            Via: body["via"]?.GetValue<string>()?.Trim().ToUpperInvariant() is { Length: > 0 } v ? v : null,
+            AircraftName: aircraftName,
+            Registration: registration,
+            Category: fleetType.Category,
+            IsCharter: charter,
+            PilotId: _server.PilotLogin,
+            PilotName: _server.PilotName ?? _server.PilotLogin,
+            LandingZones: zones);
         var state = _tracker.StartFlight(plan);
         await JsonAsync(ctx, 200, new { state });
     }
@@ -508,7 +508,7 @@ public sealed class WebServer
             complete = p.Complete,
             status = PirepStatus.Draft,
             confidence = p.Confidence,
-            errorCount = p.Events.Count(e => e.Severity == EventSeverity.Error),
+            errorCount = p.Events.Count(e => e.Severity == EventSeverity.Critical),
             warningCount = p.Events.Count(e => e.Severity == EventSeverity.Warning),
             landings = p.Landings.Where(l => l.Stop == null).Select(l => Math.Round(l.VerticalSpeedFpm)).ToList(),
             lzs = p.LandingZones.Select(z => z.Name).ToList(),
