@@ -89,7 +89,7 @@ app.Map("/api/{version}", async (HttpContext ctx) =>
     var start = DateTime.UtcNow;
     var subscribed = new Dictionary<long, int[]?>();
     var sendLock = new SemaphoreSlim(1);
-    using var stop = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted);
+    using var stop = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted, app.Lifetime.ApplicationStopping);
     var ct = stop.Token;
 
     async Task SendAsync(object message)
@@ -149,7 +149,7 @@ app.Map("/api/{version}", async (HttpContext ctx) =>
         }
     }
 
-    // The connection ends when the client closes or goes away; both loops stop then.
+    // The connection ends when the client closes or goes away, or the stand-in stops; both loops stop then.
     var loops = new[] { ReceiveAsync(), PlayAsync() };
     await Task.WhenAny(loops);
     stop.Cancel();
@@ -157,6 +157,7 @@ app.Map("/api/{version}", async (HttpContext ctx) =>
     catch (Exception e) when (e is OperationCanceledException or WebSocketException) { }
 });
 
+await app.StartAsync();
 Console.WriteLine($"X-Plane Web API stand-in playing {file} ({flight.EndTime:0} s at x{speed}) on http://localhost:{port}");
-await app.RunAsync();
+await app.WaitForShutdownAsync();
 return 0;
