@@ -22,9 +22,9 @@ for (int i = 0; i < args.Length; i++)
         default: file = args[i]; break;
     }
 }
-if (file is null || speed <= 0)
+if (file is null || !File.Exists(file) || speed <= 0)
 {
-    Console.Error.WriteLine("Usage: XPlaneWebApi [--port 8086] [--speed N] FLIGHT.jsonl");
+    Console.Error.WriteLine((file is null || File.Exists(file) ? "" : $"No file {Path.GetFullPath(file)}\n") + "Usage: XPlaneWebApi [--port 8086] [--speed N] FLIGHT.jsonl");
     return 2;
 }
 
