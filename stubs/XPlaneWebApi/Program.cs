@@ -30,10 +30,27 @@ if (file is null || !File.Exists(file) || speed <= 0)
 
 const string RunningTime = "sim/time/total_running_time_sec";
 var flight = Keyframes.Load(file);
-// Every name the file holds, plus the running time that follows t, gets an id (its rank + 1).
-var names = File.ReadLines(file).Where(l => !string.IsNullOrWhiteSpace(l))
-    .SelectMany(l => { using var d = JsonDocument.Parse(l); return d.RootElement.EnumerateObject().Select(p => p.Name).ToList(); })
-    .Where(n => n != "t").Append(RunningTime).Distinct().ToList();
+// Every name the file holds, plus the running time that follows t, gets an id (its rank + 1) and a
+// value type from its JSON values: strings are "data", whole numbers "int", others "double".
+var types = new Dictionary<string, string>();
+var names = new List<string>();
+foreach (var line in File.ReadLines(file).Where(l => !string.IsNullOrWhiteSpace(l)))
+{
+    using var doc = JsonDocument.Parse(line);
+    foreach (var p in doc.RootElement.EnumerateObject().Where(p => p.Name != "t"))
+    {
+        var type = p.Value.ValueKind switch
+        {
+            JsonValueKind.String => "data",
+            JsonValueKind.Array => p.Value.EnumerateArray().All(e => e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out _)) ? "int_array" : "float_array",
+            _ => p.Value.ValueKind == JsonValueKind.Number && p.Value.TryGetInt32(out _) ? "int" : "double",
+        };
+        if (!types.TryGetValue(p.Name, out var was)) names.Add(p.Name);
+        // One fractional value makes the whole dataref fractional.
+        types[p.Name] = was is null || was.StartsWith("int") ? type : was;
+    }
+}
+if (!types.ContainsKey(RunningTime)) { names.Add(RunningTime); types[RunningTime] = "double"; }
 var ids = names.Select((n, i) => (n, Id: (long)i + 1)).ToDictionary(x => x.n, x => x.Id);
 
 // The dataref's value at simulator time t, in the Web API's form: strings base64, arrays reduced
@@ -47,18 +64,6 @@ object? Value(string name, double t, int[]? index)
         JsonValueKind.String => Convert.ToBase64String(Encoding.UTF8.GetBytes(v.GetString()!)),
         JsonValueKind.Array when index is not null => index.Where(i => i >= 0 && i < v.GetArrayLength()).Select(i => v[i]).ToArray(),
         _ => v,
-    };
-}
-
-string ValueType(string name)
-{
-    if (flight.At(name, 0) is not { } v) return "double";
-    return v.ValueKind switch
-    {
-        JsonValueKind.String => "data",
-        JsonValueKind.Array => v.EnumerateArray().All(e => e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out _)) ? "int_array" : "float_array",
-        JsonValueKind.Number when v.TryGetInt32(out _) => "int",
-        _ => "double",
     };
 }
 
@@ -78,7 +83,7 @@ app.MapGet("/api/capabilities", () => Results.Json(new Dictionary<string, object
 app.MapGet("/api/{version}/datarefs", (HttpRequest req) =>
 {
     var name = req.Query["filter[name]"].ToString();
-    var data = ids.TryGetValue(name, out var id) ? new[] { new { id, name, value_type = ValueType(name) } } : [];
+    var data = ids.TryGetValue(name, out var id) ? new[] { new { id, name, value_type = types[name] } } : [];
     return Results.Json(new { data });
 });
 
