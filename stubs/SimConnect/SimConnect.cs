@@ -39,7 +39,7 @@ public sealed class SimConnect : IDisposable
 
     private readonly Keyframes _flight;
     private readonly DateTime _openedUtc = DateTime.UtcNow;
-    private readonly Timer _pump;
+    private volatile bool _closed;
     private readonly Dictionary<uint, List<string>> _definitions = new();
     private readonly Dictionary<uint, Type> _structs = new();
     private readonly List<(uint Request, uint Define, double PeriodSec)> _requests = new();
@@ -62,8 +62,12 @@ public sealed class SimConnect : IDisposable
         if (string.IsNullOrEmpty(path) || !File.Exists(path))
             throw new COMException("Error HRESULT E_FAIL has been returned from a call to a COM component.", unchecked((int)0x80004005));
         _flight = Keyframes.Load(path);
-        // Messages are signalled on the client's wait handle, as the simulator does.
-        _pump = new Timer(_ => ((EventWaitHandle)hEventHandle).Set(), null, 0, 100);
+        // Messages are signalled on the client's wait handle from the simulator's own thread.
+        new Thread(() =>
+        {
+            try { while (!_closed) { ((EventWaitHandle)hEventHandle).Set(); Thread.Sleep(100); } }
+            catch (ObjectDisposedException) { /* the client closed its handle */ }
+        }) { IsBackground = true }.Start();
     }
 
     private double SimTime => (DateTime.UtcNow - _openedUtc).TotalSeconds;
@@ -126,5 +130,5 @@ public sealed class SimConnect : IDisposable
         return data;
     }
 
-    public void Dispose() => _pump.Dispose();
+    public void Dispose() => _closed = true;
 }
