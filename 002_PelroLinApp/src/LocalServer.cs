@@ -370,10 +370,12 @@ public sealed class LocalServer
     }
 
     /// <summary>
-    /// Only finite JSON numbers count; a number sent as a string gives null.
+    /// Only finite JSON numbers count, parsed from text or set in memory (an int too); a number
+    /// sent as a string gives null.
     /// </summary>
     private static double? Num(JsonNode? v) =>
-        v is JsonValue jv && jv.TryGetValue<double>(out var d) && double.IsFinite(d) ? d : null;
+        v is JsonValue jv && (jv.TryGetValue<double>(out var d) || jv.GetValueKind() == JsonValueKind.Number
+            && double.TryParse(jv.ToJsonString(), System.Globalization.CultureInfo.InvariantCulture, out d)) && double.IsFinite(d) ? d : null;
 
     private static string Sha256(string input) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(input))).ToLowerInvariant();
     private static string RandomHex(int bytes) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();
