@@ -14,13 +14,14 @@ function h(tag, attrs, ...kids) {
   for (const c of kids.flat(Infinity)) if (c != null && c !== false && c !== '') e.append(c instanceof Node ? c : String(c));
   return e;
 }
+const put = (el, ...kids) => el.replaceChildren(...kids.flat(Infinity).filter(c => c != null && c !== false && c !== ''));
 const fld = (label, input) => h('label', {}, label + ' ', input);
 const vals = f => Object.fromEntries(new FormData(f));
 const tm = v => v ? new Date(v).toLocaleString() : '';
 const can = p => !!(session && session.me && (session.me.permissions || []).includes(p));
 function fmt(v) {
   if (v == null) return '';
-  if (typeof v === 'number') return String(+v.toFixed(4));
+  if (typeof v === 'number') return String(+v.toFixed(Math.abs(v) >= 1000 ? 0 : 4));
   if (typeof v === 'boolean') return v ? 'yes' : 'no';
   if (Array.isArray(v) && v.every(x => typeof x !== 'object')) return v.join(', ');
   return typeof v === 'object' ? JSON.stringify(v) : String(v);
@@ -40,13 +41,14 @@ function out() {
   o.err = o.appendChild(h('div', {class: 'err'}));
   o.sum = h('summary', {}, 'JSON');
   o.pre = h('pre');
-  o.appendChild(h('details', {}, o.sum, o.pre));
+  o.det = o.appendChild(h('details', {hidden: true}, o.sum, o.pre));
   if (flash) { show(o, flash); flash = null; }
   return o;
 }
 function show(o, res) {
   if (!o) return;
   o.err.textContent = res.ok ? '' : 'Error ' + res.status + ': ' + ((res.data && res.data.error) || res.data || 'request failed');
+  o.det.hidden = false;
   o.sum.textContent = 'JSON of ' + res.method + ' ' + res.path + ' → ' + res.status;
   o.pre.textContent = JSON.stringify(res.data, null, 2);
 }
@@ -81,7 +83,7 @@ function placeInput(name, value, o) {
     if (q.length < 2) return;
     const r = await api('GET', 'places?q=' + encodeURIComponent(q), undefined, o);
     if (r.ok && Array.isArray(r.data))
-      dl.replaceChildren(...r.data.map(p => h('option', {value: p.code}, p.code + ' ' + p.name + (p.type ? ' (' + p.type + ')' : ''))));
+      put(dl, ...r.data.map(p => h('option', {value: p.code}, p.code + ' ' + p.name + (p.type ? ' (' + p.type + ')' : ''))));
   }});
   return h('span', {}, inp, dl);
 }
@@ -112,7 +114,7 @@ async function route() {
   $hdr.hidden = false;
   if (!session) {
     const r = await api('GET', 'session');
-    if (!r.ok) { $main.replaceChildren(h('p', {class: 'err'}, 'Error ' + r.status + ': ' + (r.data.error || r.data))); return; }
+    if (!r.ok) { put($main, h('p', {class: 'err'}, 'Error ' + r.status + ': ' + (r.data.error || r.data))); return; }
     session = r.data;
   }
   if (!session.signedIn) return signInScreen();
@@ -135,10 +137,10 @@ function header() {
   const me = session.me, q = h('span');
   const links = [['#/', 'Flight'], ['#/pireps', 'PIREPs'], can('pilots') && ['#/pilots', 'Pilots'], ['#/company', 'Company'],
     ['#/profile', 'Profile'], ['#/activity', 'Activity'], ['#/missions', 'Missions'], ['#/flightplan', 'Flight plan']];
-  $hdr.replaceChildren(h('span', {class: 'who'}, me.name + ' (' + me.login + ') · ' + me.company.name + ' [' + me.company.code + '] ', q,
+  put($hdr, h('span', {class: 'who'}, me.name + ' (' + me.login + ') · ' + me.company.name + ' [' + me.company.code + '] ', q,
     h('button', {onclick: logout}, 'Sign out')), links.filter(Boolean).map(([href, t]) => h('a', {href}, t)));
   if (can('pireps')) api('GET', 'queue-count').then(r => {
-    if (r.ok) q.replaceChildren(h('a', {href: '#/pireps/queue'}, 'Review queue: ' + r.data.count));
+    if (r.ok) put(q, h('a', {href: '#/pireps/queue'}, 'Review queue: ' + r.data.count));
   });
 }
 async function logout() {
@@ -150,7 +152,7 @@ async function logout() {
 // ---------- Signed out ----------
 function signInScreen() {
   const s = session, o = out();
-  $hdr.replaceChildren(h('b', {}, 'PelroLin Crew'));
+  put($hdr, h('b', {}, 'PelroLin Crew'));
   const signedIn = r => { if (r.ok) { session = r.data; company = null; flash = r; go('#/'); } };
   const f = h('form', {onsubmit: async e => { e.preventDefault(); signedIn(await api('POST', 'login', vals(f), o)); }},
     h('div', {class: 'row'}, fld('Server address', h('input', {name: 'server', value: s.serverUrl || '', size: 40}))),
@@ -159,7 +161,7 @@ function signInScreen() {
       fld('Password', h('input', {name: 'password', type: 'password'}))),
     h('div', {class: 'row'}, fld('Invite code (first sign-in only)', h('input', {name: 'inviteCode', size: 14}))),
     h('button', {}, 'Sign in'));
-  $main.replaceChildren(h('h2', {}, 'Sign in'), f,
+  put($main, h('h2', {}, 'Sign in'), f,
     h('p', {}, 'No company yet? ', h('button', {onclick: async () => signedIn(await api('POST', 'trial', {}, o))}, 'Try it (trial company on this PC)')), o);
 }
 
@@ -173,19 +175,19 @@ const ZONES = [['Name', 'name'], ['Latitude', 'latitude'], ['Longitude', 'longit
 
 function flightScreen() {
   const conn = h('div'), live = h('div'), ctl = h('div'), o = out(), so = out();
-  $main.replaceChildren(h('h2', {}, 'Flight'), conn, ctl, o, live, h('h3', {}, 'Simulator state'), so);
+  put($main, h('h2', {}, 'Flight'), conn, ctl, o, live, h('h3', {}, 'Simulator state'), so);
   let had = null;
   poll(async () => {
     const r = await api('GET', 'state', undefined, so);
     if (!r.ok) return;
     const s = r.data, f = s.flight, c = s.connection;
-    conn.replaceChildren(h('p', {}, 'Simulator: ' + c.simulator + ' — ', c.connected ? h('span', {class: 'ok'}, 'connected') : h('span', {class: 'err'}, 'not connected'),
+    put(conn, h('p', {}, 'Simulator: ' + c.simulator + ' — ', c.connected ? h('span', {class: 'ok'}, 'connected') : h('span', {class: 'err'}, 'not connected'),
       c.error ? ' (' + c.error + ')' : ''),
       !f && s.finishedPirepId ? h('p', {}, 'Flight finished: ', h('a', {href: '#/pireps/' + s.finishedPirepId}, 'its PIREP')) : '');
-    live.replaceChildren(f ? flightView(f) : '');
+    put(live, f ? flightView(f) : '');
     if (!!f !== had) {
       had = !!f;
-      ctl.replaceChildren(f ? h('p', {}, h('button', {onclick: () => api('POST', 'flights/stop', {}, o)}, 'Stop'), ' ',
+      put(ctl, f ? h('p', {}, h('button', {onclick: () => api('POST', 'flights/stop', {}, o)}, 'Stop'), ' ',
         h('button', {onclick: () => api('POST', 'window/compact', {}, o)}, 'Compact window')) : await startForm(o));
     }
   }, 1500);
@@ -214,7 +216,7 @@ async function startForm(o) {
   const heli = () => (c.fleet.find(a => a.name === acft.value) || {}).category === 'Helicopter';
   const setAircraft = () => {
     const a = c.fleet.find(x => x.name === acft.value);
-    reg.replaceChildren(...(a ? a.registrations : []).map(r => h('option', {value: r}, r)));
+    put(reg, ...(a ? a.registrations : []).map(r => h('option', {value: r}, r)));
     lz.hidden = !heli();
   };
   const sched = h('select', {onchange: () => {
@@ -248,12 +250,12 @@ async function startForm(o) {
 function compactScreen() {
   $hdr.hidden = true;
   const box = h('div', {class: 'compact'}), o = out(), so = out();
-  $main.replaceChildren(box, h('button', {onclick: () => api('POST', 'flights/stop', {}, o)}, 'Stop'), o, so);
+  put($main, box, h('button', {onclick: () => api('POST', 'flights/stop', {}, o)}, 'Stop'), o, so);
   poll(async () => {
     const r = await api('GET', 'state', undefined, so);
     if (!r.ok) return;
     const f = r.data.flight, s = (f && f.sample) || {}, t = f && f.divertedTo;
-    box.replaceChildren(!f ? h('p', {}, 'No active flight.', r.data.connection.error ? ' ' + r.data.connection.error : '') : h('table', {},
+    put(box, !f ? h('p', {}, 'No active flight.', r.data.connection.error ? ' ' + r.data.connection.error : '') : h('table', {},
       [['Flight', f.code + ' ' + f.departure + ' → ' + f.arrival], ['Phase', f.phaseLabel], ['Altitude (ft)', fmt(s.altMsl && Math.round(s.altMsl)) + ' MSL / ' + fmt(s.altAgl && Math.round(s.altAgl)) + ' AGL'],
         ['IAS / GS (kt)', fmt(s.ias && Math.round(s.ias)) + ' / ' + fmt(s.gs && Math.round(s.gs))], ['Vertical speed (fpm)', fmt(s.vs && Math.round(s.vs))],
         ['Next target', t ? t.name + (f.distanceToArrivalNm != null ? ' · ' + f.distanceToArrivalNm.toFixed(1) + ' NM' : '') : '']]
@@ -265,9 +267,9 @@ function compactScreen() {
 async function pirepsScreen(scope) {
   const box = h('div'), o = out();
   const tabs = [['mine', 'My PIREPs'], can('pireps') && ['queue', 'Review queue'], can('pireps') && ['reviewed', 'Reviewed']].filter(Boolean);
-  $main.replaceChildren(h('h2', {}, 'PIREPs'), h('p', {}, tabs.map(([s, t]) => s === scope ? h('b', {}, t + ' ') : h('a', {href: '#/pireps/' + s}, t + ' '))), box, o);
+  put($main, h('h2', {}, 'PIREPs'), h('p', {}, tabs.map(([s, t]) => [s === scope ? h('b', {}, t) : h('a', {href: '#/pireps/' + s}, t), ' · '])), box, o);
   const r = await api('GET', 'pireps?scope=' + scope, undefined, o);
-  if (r.ok) box.replaceChildren(table(r.data, [['Date', p => tm(p.date)], ['Flight', p => h('a', {href: '#/pireps/' + p.id}, p.code || p.flightNumber || '—')],
+  if (r.ok) put(box, table(r.data, [['Date', p => tm(p.date)], ['Flight', p => h('a', {href: '#/pireps/' + p.id}, p.code || p.flightNumber || '—')],
     ['From', 'departure'], ['Via', 'via'], ['To', 'arrival'], ['Aircraft', 'aircraft'], ['Reg.', 'registration'], ['Pilot', p => p.pilotName + ' (' + p.pilotId + ')'],
     ['Flight time (min)', p => fmt(p.flightTimeMinutes != null ? p.flightTimeMinutes : p.flightTime)], ['Status', 'status'], ['Confidence', 'confidence']]));
 }
@@ -283,24 +285,24 @@ function profileSvg(tr) {
   return h('div', {}, d, 'Blue: altitude MSL, orange: height AGL.');
 }
 async function pirepScreen(id) {
-  const box = h('div'), o = out();
-  $main.replaceChildren(h('h2', {}, 'PIREP'), box, o);
+  const ao = out(), box = h('div'), o = out();
+  put($main, h('h2', {}, 'PIREP'), box, o);
   const r = await api('GET', 'pireps/' + id, undefined, o);
   if (!r.ok) return;
   const d = r.data, p = d.pirep, m = d.meta;
   const scalars = Object.fromEntries(Object.entries(d.summary).filter(([, v]) => v === null || typeof v !== 'object' || (Array.isArray(v) && v.every(x => typeof x !== 'object'))));
   const cm = h('textarea', {rows: 3, placeholder: 'Comment'});
-  const act = async (path, body) => { const x = await api('POST', 'pireps/' + id + '/' + path, body, o); if (x.ok) { flash = x; pirepScreen(id); } };
-  box.replaceChildren(h('h3', {}, 'Summary'), kv(scalars), h('h3', {}, 'Status'), kv(m),
+  const act = async (path, body) => { const x = await api('POST', 'pireps/' + id + '/' + path, body, ao); if (x.ok) { flash = x; header(); pirepScreen(id); } };
+  put(box, h('h3', {}, 'Summary'), kv(scalars), h('h3', {}, 'Status'), kv(m),
     d.offDestNm != null ? h('p', {}, 'Last landing ' + d.offDestNm.toFixed(1) + ' NM from the declared arrival.') : '',
     p.landingZones && p.landingZones.length ? [h('h3', {}, 'Landing zones'), table(p.landingZones, ZONES)] : '',
     h('h3', {}, 'Landings'), table(p.landings, LANDINGS), h('h3', {}, 'Events'), table(p.events, EVENTS),
     h('h3', {}, 'Checks'), table(d.checks, [['Level', 'level'], ['Message', 'message']]),
     h('h3', {}, 'Trace (' + d.trace.length + ' points)'), profileSvg(d.trace),
     h('details', {}, h('summary', {}, 'Trace as a table'), table(d.trace, [['Time', t => tm(t.time)], ['Latitude', 'lat'], ['Longitude', 'lon'], ['Altitude (ft)', 'altFt'], ['AGL (ft)', 'aglFt']])),
-    m.uploaded === false ? [h('h3', {}, 'Submit this draft'), cm, h('button', {onclick: () => act('submit', {comment: cm.value})}, 'Submit')]
+    m.uploaded === false ? [h('h3', {}, 'Submit this draft'), cm, h('button', {onclick: () => act('submit', {comment: cm.value})}, 'Submit'), ao]
       : can('pireps') ? [h('h3', {}, 'Review'), cm, ['accept', 'reject', 'reset'].map(dec =>
-        h('button', {onclick: () => act('review', {decision: dec, comment: cm.value})}, dec[0].toUpperCase() + dec.slice(1)))] : '');
+        h('button', {onclick: () => act('review', {decision: dec, comment: cm.value})}, dec[0].toUpperCase() + dec.slice(1))), ao] : ao);
 }
 
 // ---------- Pilots ----------
@@ -311,16 +313,16 @@ function roleFields(role, perms) {
 }
 const permsOf = v => PERMS.filter(x => v['perm_' + x]);
 async function pilotsScreen() {
-  const list = h('div'), ed = h('div'), msg = h('p', {class: 'ok'}), o = out(), admin = session.me.role === 'admin';
+  const ao = out(), list = h('div'), ed = h('div'), msg = h('p', {class: 'ok'}), o = out(), admin = session.me.role === 'admin';
   const load = async () => {
     const r = await api('GET', 'pilots', undefined, o);
-    if (r.ok) list.replaceChildren(h('p', {}, r.data.pilots.length + ' accounts, licence for ' + r.data.maxPilots),
+    if (r.ok) put(list, h('p', {}, r.data.pilots.length + ' accounts, licence for ' + r.data.maxPilots),
       table(r.data.pilots, [['ID', 'login'], ['Name', 'name'], ['Role', 'role'], ['Permissions', 'permissions'], ['Status', 'status'],
         ['Rank', p => p.profile.rank], ['Hub', p => p.profile.hub], ['Next hub', p => p.profile.nextHub], ['Last sign-in', p => tm(p.lastLogin)],
         ['Invite expires', p => tm(p.inviteExpires)], ['', p => [h('button', {onclick: () => edit(p)}, 'Edit'), ' ', h('button', {onclick: () => invite(p)}, 'New invite code')]]]));
   };
   const done = r => { if (r.ok) { msg.textContent = r.data.inviteCode ? 'Invite code for ' + r.data.pilot.login + ': ' + r.data.inviteCode : 'Saved.'; load(); } else msg.textContent = ''; };
-  const invite = async p => done(await api('POST', 'pilots/' + p.id + '/invite', {}, o));
+  const invite = async p => done(await api('POST', 'pilots/' + p.id + '/invite', {}, ao));
   const edit = p => {
     const pr = p.profile || {};
     const f = h('form', {onsubmit: async e => {
@@ -328,7 +330,7 @@ async function pilotsScreen() {
       const v = vals(f), body = {name: v.name, profile: {rank: v.rank, hub: v.hub, nextHub: v.nextHub, nextHubFlightsRequired: Number(v.req),
         nextHubRequirements: v.reqs.split('\n').map(s => s.trim()).filter(Boolean), qualifications: v.quals.split(',').map(s => s.trim()).filter(Boolean)}};
       if (admin) { body.role = v.role; body.permissions = permsOf(v); if (v.status !== p.status) body.status = v.status; }
-      done(await api('PATCH', 'pilots/' + p.id, body, o));
+      done(await api('PATCH', 'pilots/' + p.id, body, ao));
     }},
       h('div', {class: 'row'}, fld('Name', h('input', {name: 'name', value: p.name})), fld('Rank', h('input', {name: 'rank', value: pr.rank || ''}))),
       h('div', {class: 'row'}, fld('Hub', placeInput('hub', pr.hub, o)), fld('Next hub', placeInput('nextHub', pr.nextHub, o)),
@@ -337,29 +339,31 @@ async function pilotsScreen() {
       h('div', {class: 'row'}, fld('Qualifications (comma separated)', h('input', {name: 'quals', size: 50, value: (pr.qualifications || []).join(', ')}))),
       admin ? h('div', {class: 'row'}, roleFields(p.role, p.permissions), ' ', fld('Status', h('select', {name: 'status'},
         [...new Set([p.status, 'active', 'suspended'])].map(x => h('option', {value: x, selected: x === p.status}, x))))) : '',
-      h('button', {}, 'Save'), ' ', h('button', {type: 'button', onclick: () => ed.replaceChildren()}, 'Close'));
-    ed.replaceChildren(h('fieldset', {}, h('legend', {}, 'Edit ' + p.login), f));
+      h('button', {}, 'Save'), ' ', h('button', {type: 'button', onclick: () => put(ed)}, 'Close'));
+    put(ed, h('fieldset', {}, h('legend', {}, 'Edit ' + p.login), f));
   };
   const cf = h('form', {onsubmit: async e => {
     e.preventDefault();
     const v = vals(cf), body = {login: v.login, name: v.name, profile: {rank: v.rank, hub: v.hub}};
     if (admin) { body.role = v.role; body.permissions = permsOf(v); }
-    done(await api('POST', 'pilots', body, o));
+    const r = await api('POST', 'pilots', body, ao);
+    if (r.ok) cf.reset();
+    done(r);
   }}, fld('Pilot ID', h('input', {name: 'login', size: 12})), fld('Name', h('input', {name: 'name'})), fld('Rank', h('input', {name: 'rank', size: 12})),
     fld('Hub', placeInput('hub', '', o)), admin ? roleFields('pilot', []) : '', h('button', {}, 'Create'));
-  $main.replaceChildren(h('h2', {}, 'Pilots'), h('fieldset', {}, h('legend', {}, 'New pilot'), cf), msg, ed, list, o);
+  put($main, h('h2', {}, 'Pilots'), h('fieldset', {}, h('legend', {}, 'New pilot'), cf), msg, ao, ed, list, o);
   load();
 }
 
 // ---------- Company ----------
 async function companyScreen() {
-  const box = h('div'), o = out();
-  $main.replaceChildren(h('h2', {}, 'Company'), box, o);
+  const so = out(), box = h('div'), o = out();
+  put($main, h('h2', {}, 'Company'), box, o);
   const r = await api('GET', 'company', undefined, o);
   if (!r.ok) return;
   const c = company = r.data, ps = c.publicSite || {};
   const addr = (c.publicUrl || '').replace(/\/$/, '') + '/public/v1/' + c.code + '?key=' + ps.key;
-  box.replaceChildren(h('h3', {}, c.name + ' [' + c.code + ']'),
+  put(box, h('h3', {}, c.name + ' [' + c.code + ']'),
     h('h3', {}, 'Fleet'), table(c.fleet, [['Name', 'name'], ['ICAO', 'icao'], ['Category', 'category'], ['Registrations', 'registrations'], ['Base', 'base']]),
     h('h3', {}, 'Schedule'), table(c.schedule, [['Flight', 'code'], ['From', 'departure'], ['Via', 'via'], ['To', 'arrival'], ['Aircraft', 'aircraft'],
       ['Minutes', 'durationMinutes'], ['Type', 'type'], ['Fuel (kg)', 'fuelKg'], ['Load', s => s.loadLabel + ': ' + s.load], ['Briefing', 'briefing']]),
@@ -372,20 +376,20 @@ async function companyScreen() {
   const ta = h('textarea', {rows: 24, value: JSON.stringify({places: own, fleet: c.fleet, schedule: c.schedule, charterRules: c.charterRules, publicSite: ps}, null, 2)});
   box.append(h('h3', {}, 'Configuration (JSON)'), ta, h('button', {onclick: async () => {
     let body;
-    try { body = JSON.parse(ta.value); } catch (e) { o.err.textContent = 'Invalid JSON: ' + e.message; return; }
-    const x = await api('PUT', 'company/config', body, o);
+    try { body = JSON.parse(ta.value); } catch (e) { so.err.textContent = 'Invalid JSON: ' + e.message; return; }
+    const x = await api('PUT', 'company/config', body, so);
     if (x.ok) { flash = x; companyScreen(); }
-  }}, 'Save the configuration'));
+  }}, 'Save the configuration'), so);
 }
 
 // ---------- Profile and activity ----------
 async function profileScreen() {
   const box = h('div'), o = out();
-  $main.replaceChildren(h('h2', {}, 'Profile'), box, o);
+  put($main, h('h2', {}, 'Profile'), box, o);
   const r = await api('GET', 'profile', undefined, o);
   if (!r.ok) return;
   const d = r.data, s = d.stats || {};
-  box.replaceChildren(kv(d.pilot), h('h3', {}, 'Statistics'),
+  put(box, kv(d.pilot), h('h3', {}, 'Statistics'),
     kv({'Hours': ((s.hoursMinutes || 0) / 60).toFixed(1), 'Flights': s.flights, 'Average touchdown (fpm)': s.averageTouchdownFpm != null ? Math.round(s.averageTouchdownFpm) : '',
       'Acceptance rate': s.acceptanceRate != null ? Math.round(s.acceptanceRate * 100) + ' %' : '', 'Pending': s.pending}),
     d.hub ? [h('h3', {}, 'Hub'), kv(d.hub)] : '',
@@ -393,10 +397,10 @@ async function profileScreen() {
 }
 async function activityScreen() {
   const box = h('div'), o = out();
-  $main.replaceChildren(h('h2', {}, 'Activity'), box, o);
+  put($main, h('h2', {}, 'Activity'), box, o);
   const r = await api('GET', 'activity', undefined, o);
   if (!r.ok) return;
-  box.replaceChildren(h('h3', {}, 'Recent flights'), table(r.data.recent, [['Date', x => tm(x.date)], ['Flight', 'code'], ['From', 'departure'], ['Via', 'via'],
+  put(box, h('h3', {}, 'Recent flights'), table(r.data.recent, [['Date', x => tm(x.date)], ['Flight', 'code'], ['From', 'departure'], ['Via', 'via'],
     ['To', 'arrival'], ['Aircraft', 'aircraft'], ['Pilot', 'pilotName'], ['Minutes', 'flightTimeMinutes'], ['Landing (fpm)', 'landingFpm'], ['Status', 'status']]),
   h('h3', {}, 'Pilots'), table(r.data.pilots, [['Pilot', x => x.pilotName + ' (' + x.pilotId + ')'], ['Rank', 'rank'], ['Hub', 'hub'], ['Flights', 'flights'],
     ['Hours', x => ((x.hoursMinutes || 0) / 60).toFixed(1)], ['Last flight', x => x.lastFlight ? tm(x.lastFlight.date) + ' ' + x.lastFlight.code : '']]));
@@ -404,20 +408,20 @@ async function activityScreen() {
 
 // ---------- Missions and flight plans ----------
 function planResult(r, box, o) {
-  if (!r.ok) return box.replaceChildren();
-  box.replaceChildren(h('p', {}, 'File: ', h('code', {}, r.data.path), ' ', h('button', {onclick: () => api('POST', 'flightplan/open', {path: r.data.path}, o)}, 'Show in folder')),
+  if (!r.ok) return put(box);
+  put(box, h('p', {}, 'File: ', h('code', {}, r.data.path), ' ', h('button', {onclick: () => api('POST', 'flightplan/open', {path: r.data.path}, o)}, 'Show in folder')),
     r.data.installed.length ? h('p', {}, 'Also copied to: ' + r.data.installed.join(', ')) : '');
 }
 const formatSelect = () => h('select', {name: 'format'}, [['lnm', 'Little Navmap (.lnmpln)'], ['msfs', 'MSFS (.pln)'], ['xplane', 'X-Plane (.fms)']].map(([v, t]) => h('option', {value: v}, t)));
 async function missionsScreen() {
   const list = h('div'), o = out(), c = await getCompany(o);
-  if (!c) { $main.replaceChildren(h('h2', {}, 'Missions'), o); return; }
+  if (!c) { put($main, h('h2', {}, 'Missions'), o); return; }
   const f = h('form', {onsubmit: async e => {
     e.preventDefault();
     const v = vals(f), r = await api('POST', 'missions', v, o);
-    if (!r.ok) return list.replaceChildren();
+    if (!r.ok) return put(list);
     const ac = c.fleet.find(a => a.name === v.aircraft) || {};
-    list.replaceChildren(...r.data.map(m => {
+    put(list, ...r.data.map(m => {
       const res = h('div'), fs = formatSelect();
       const zones = m.lz ? [{name: m.lz.name, latitude: m.lz.latitude, longitude: m.lz.longitude}] : [];
       return h('fieldset', {}, h('legend', {}, m.code + ' · ' + m.type),
@@ -434,7 +438,7 @@ async function missionsScreen() {
     fld('Aircraft', h('select', {name: 'aircraft'}, c.fleet.map(a => h('option', {value: a.name}, a.name + ' (' + a.category + ')')))),
     fld('Range (airplane)', h('select', {name: 'range'}, ['short', 'medium', 'long'].map(x => h('option', {value: x, selected: x === 'medium'}, x)))),
     h('button', {}, 'Generate'));
-  $main.replaceChildren(h('h2', {}, 'Missions'), f, o, list);
+  put($main, h('h2', {}, 'Missions'), f, o, list);
 }
 function flightPlanScreen() {
   const o = out(), res = h('div'), lz = lzEditor([]);
@@ -452,5 +456,5 @@ function flightPlanScreen() {
     h('div', {class: 'row'}, fld('Via', placeInput('via', '', o)), fld('Via name', h('input', {name: 'viaName'})),
       fld('Via latitude', h('input', {name: 'viaLatitude', type: 'number', step: 'any'})), fld('Via longitude', h('input', {name: 'viaLongitude', type: 'number', step: 'any'}))),
     h('button', {}, 'Export'));
-  $main.replaceChildren(h('h2', {}, 'Flight plan'), f, res, o);
+  put($main, h('h2', {}, 'Flight plan'), f, res, o);
 }
