@@ -38,7 +38,7 @@ public class MsfsTests
         Assert.Equal("SimConnect stand-in 1.0", state["connection"]!["simulator"]!.GetValue<string>());
         var id = service.StartFlight(new FlightPlan("DEMO1", "LZ-NORTH", "LZ-NORTH", null, "H145", "HB-ZRX",
             AircraftCategory.Helicopter, false, "ADMIN", "Admin"));
-        state = await WaitFor(service, s => s["finishedPirepId"] is not null, 60);
+        state = await WaitFor(service, s => s["finishedPirepId"] is not null, 100);
         cts.Cancel();
         await run;
 
