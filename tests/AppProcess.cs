@@ -5,7 +5,8 @@
 // StartAsync runs `dotnet PelroLin.App.dll --data TEMP --no-window --port FREE --local-port FREE ...`,
 // waits for the printed address and reads the per-run token from the served index.html. Get/Post/
 // Put/Patch throw on a non-success status (with the body in the message). Dispose sends Ctrl+C (SIGINT
-// where the OS has it), kills the process if it has not exited within 5 s, and deletes the data folder.
+// where the OS has it), kills the process if it has not exited within 5 s, and deletes the data folder;
+// Stop does the same but keeps the folder until Dispose.
 // Child runs any other `dotnet X.dll` (the stand-ins in stubs/, see StubDll) with the same stop.
 using System.Diagnostics;
 using System.Net.Http.Json;
@@ -38,7 +39,7 @@ public sealed partial class AppProcess : IDisposable
     {
         var data = Path.Combine(Path.GetTempPath(), "pelrolin-test-" + Guid.NewGuid().ToString("N"));
         var localPort = FreePort();
-        var child = Child.Start(Path.Combine(AppContext.BaseDirectory, "PelroLin.App.dll"),
+        var child = Child.Start(AppDll,
             ["--data", data, "--no-window", "--port", FreePort().ToString(), "--local-port", localPort.ToString(), .. extraArgs]);
         try
         {
@@ -73,6 +74,9 @@ public sealed partial class AppProcess : IDisposable
             : throw new HttpRequestException($"{method} {path} answered {status}: {json?.ToJsonString()}");
     }
 
+    /// <summary>Stops the app as Ctrl+C does and keeps its data folder until Dispose.</summary>
+    public void Stop() => _child.Stop();
+
     public void Dispose()
     {
         _http.Dispose();
@@ -87,6 +91,8 @@ public sealed partial class AppProcess : IDisposable
         try { return ((System.Net.IPEndPoint)l.LocalEndpoint).Port; }
         finally { l.Stop(); }
     }
+
+    public static string AppDll { get; } = Path.Combine(AppContext.BaseDirectory, "PelroLin.App.dll");
 
     /// <summary>The folder holding PelroLin.sln, above the test assembly.</summary>
     public static string RepoRoot { get; } = FindRoot();
@@ -119,12 +125,13 @@ public sealed partial class AppProcess : IDisposable
 
         public string Output { get { lock (_out) return _out.ToString(); } }
 
-        public static Child Start(string dll, IEnumerable<string> args)
+        public static Child Start(string dll, IEnumerable<string> args, IDictionary<string, string?>? environment = null)
         {
             var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
             { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             psi.ArgumentList.Add(dll);
             foreach (var a in args) psi.ArgumentList.Add(a);
+            foreach (var (k, v) in environment ?? new Dictionary<string, string?>()) psi.Environment[k] = v;
             var c = new Child(new Process { StartInfo = psi });
             c._p.OutputDataReceived += (_, e) => c.Add(e.Data);
             c._p.ErrorDataReceived += (_, e) => c.Add(e.Data);
@@ -162,15 +169,25 @@ public sealed partial class AppProcess : IDisposable
             return await done.Task;
         }
 
+        /// <summary>The exit code once the process ends by itself within the timeout.</summary>
+        public int WaitForExit(TimeSpan timeout)
+        {
+            if (!_p.WaitForExit(timeout)) throw new TimeoutException("Still running:\n" + Output);
+            _p.WaitForExit(); // the output read to its end
+            return _p.ExitCode;
+        }
+
+        public void Stop()
+        {
+            if (_p.HasExited) return;
+            if (!OperatingSystem.IsWindows()) kill(_p.Id, 2); // SIGINT, as Ctrl+C
+            if (!_p.WaitForExit(5000)) _p.Kill(entireProcessTree: true);
+            _p.WaitForExit();
+        }
+
         public void Dispose()
         {
-            try
-            {
-                if (_p.HasExited) return;
-                if (!OperatingSystem.IsWindows()) kill(_p.Id, 2); // SIGINT, as Ctrl+C
-                if (!_p.WaitForExit(5000)) _p.Kill(entireProcessTree: true);
-                _p.WaitForExit();
-            }
+            try { Stop(); }
             finally { _p.Dispose(); }
         }
 
