@@ -6,7 +6,7 @@ using Xunit;
 namespace PelroLin.Tests;
 
 /// <summary>One app started as a user starts it, on the X-Plane stand-in, signed in to the trial
-/// company with one finished helicopter hop; the crew API and company server tests share it.</summary>
+/// company with two finished helicopter hops; the crew API and company server tests share it.</summary>
 public sealed class CrewApp : IAsyncLifetime
 {
     public const string SetupKey = "setup-key-for-tests";
@@ -34,6 +34,8 @@ public sealed class CrewApp : IAsyncLifetime
     public AppProcess App { get; private set; } = null!;
     /// <summary>The finished hop, a local draft declared LSGG to HUG (the hospital pad, 3 NM away).</summary>
     public string HopId { get; private set; } = "";
+    /// <summary>Another finished hop, declared LSGG to LSGG.</summary>
+    public string HomeHopId { get; private set; } = "";
 
     public async Task InitializeAsync()
     {
@@ -41,11 +43,12 @@ public sealed class CrewApp : IAsyncLifetime
         App = await AppProcess.StartAsync("--local-setup-key", SetupKey, "--xplane", $"http://localhost:{_xplanePort}", "--sim-clock");
         await App.PostAsync("/api/trial");
         HopId = await FlyHopAsync("HUG");
+        HomeHopId = await FlyHopAsync("LSGG");
     }
 
     /// <summary>Starts a charter on the H145 from LSGG, then plays the hop on the stand-in until the
     /// flight finishes by itself; returns the PIREP id.</summary>
-    public async Task<string> FlyHopAsync(string arrival)
+    private async Task<string> FlyHopAsync(string arrival)
     {
         var started = await App.PostAsync("/api/flights/start", new { charter = true, code = "HOP", aircraft = "H145", registration = "HB-ZDA", departure = "LSGG", arrival });
         var id = started!["state"]!.GetValue<string>();
@@ -122,7 +125,7 @@ public class CrewApiTests(CrewApp fx)
     public async Task J7_ProfileCountsTheAcceptedFlight()
     {
         var before = (await App.GetAsync("/api/profile"))!;
-        var id = await fx.FlyHopAsync("LSGG");
+        var id = fx.HomeHopId;
         await App.PostAsync($"/api/pireps/{id}/submit", new { });
         await App.PostAsync($"/api/pireps/{id}/review", new { decision = "accept" });
         var flight = (await App.GetAsync($"/api/pireps/{id}"))!["summary"]!;
