@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using PelroLin.App;
@@ -15,64 +13,46 @@ public class RuleTests
     private static LandingReport Touchdown(double lat, double lon, double fpm) => new() { Latitude = lat, Longitude = lon, VerticalSpeedFpm = fpm };
 
     [Fact]
-    public async Task ServerChecksGradeTheFlightAndStopLandingsLeaveTheTouchdownRate()
+    public Task ServerChecksGradeTheFlightAndStopLandingsLeaveTheTouchdownRate() => TrialDataTests.WithTrialAsync(async client =>
     {
-        var dir = Directory.CreateTempSubdirectory("pelrolin-rules-").FullName;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var local = new LocalServer(dir, port, _ => { });
-        try
+        var lsgg = AirportDb.Find("LSGG")!;
+        async Task<JsonNode> Submit(Pirep p)
         {
-            Assert.True(local.Start());
-            var (company, login, password) = local.EnsureTrial(dir, LocalServer.ExampleConfig());
-            var client = new ServerClient(dir);
-            await client.LoginAsync(local.Url, company, login, password, null);
-            var lsgg = AirportDb.Find("LSGG")!;
-            async Task<JsonNode> Submit(Pirep p)
-            {
-                await client.PostAsync("/v1/pireps", new JsonObject { ["pirep"] = JsonSerializer.SerializeToNode(p, TrackerJson.Options) });
-                return (await client.GetAsync("/v1/pireps/" + p.FlightId.ToString("N")))!["summary"]!;
-            }
-
-            // A helicopter hop with a touchdown at its LZ, then back at the base: clean, and only the
-            // final touchdown counts.
-            var hop = await Submit(new Pirep
-            {
-                Complete = true, Category = AircraftCategory.Helicopter, AircraftName = "H145", Registration = "HB-ZDA",
-                DeclaredDeparture = "LSGG", DeclaredArrival = "LSGG", FlightTimeMinutes = 20, BlockTimeMinutes = 25,
-                LandingZones = { new LandingZone { Name = "Versoix", Latitude = 46.29385, Longitude = 6.15982 } },
-                Legs = { new FlightLeg(), new FlightLeg() },
-                Landings = { Touchdown(46.29385, 6.15982, -250), Touchdown(lsgg.Latitude, lsgg.Longitude, -120) },
-            });
-            Assert.Empty(hop["checks"]!.AsArray());
-            Assert.Equal("Clean", hop["confidence"]!.GetValue<string>());
-            Assert.Equal(new[] { -120 }, hop["landings"]!.AsArray().Select(l => l!.GetValue<int>()));
-
-            // An interrupted airliner flight with an unknown registration, more flight than block time
-            // and its touchdown back at Geneva instead of Zurich.
-            var bad = await Submit(new Pirep
-            {
-                Complete = false, AircraftName = "A320", Registration = "HB-XXX", DeclaredDeparture = "LSGG", DeclaredArrival = "LSZH",
-                FlightTimeMinutes = 60, BlockTimeMinutes = 50, Legs = { new FlightLeg() },
-                Landings = { Touchdown(lsgg.Latitude, lsgg.Longitude, -200) },
-            });
-            var checks = bad["checks"]!.AsArray().Select(c => (c!["level"]!.GetValue<string>(), c["message"]!.GetValue<string>())).ToList();
-            Assert.Equal(4, checks.Count);
-            Assert.Contains(("warning", "Registration HB-XXX unknown for A320."), checks);
-            Assert.Contains(("warning", "Flight ended before engine shutdown."), checks);
-            Assert.Contains(("critical", "Flight time exceeds block time."), checks);
-            Assert.Contains(checks, c => c.Item1 == "critical" && c.Item2.StartsWith("Final touchdown 1") && c.Item2.EndsWith("NM from the declared arrival (LSZH)."));
-            Assert.Equal(("Suspicious", 2, 2), (bad["confidence"]!.GetValue<string>(), bad["critical"]!.GetValue<int>(), bad["warnings"]!.GetValue<int>()));
-            Assert.Equal(new[] { -200 }, bad["landings"]!.AsArray().Select(l => l!.GetValue<int>()));
+            await client.PostAsync("/v1/pireps", new JsonObject { ["pirep"] = JsonSerializer.SerializeToNode(p, TrackerJson.Options) });
+            return (await client.GetAsync("/v1/pireps/" + p.FlightId.ToString("N")))!["summary"]!;
         }
-        finally
+
+        // A helicopter hop with a touchdown at its LZ, then back at the base: clean, and only the
+        // final touchdown counts.
+        var hop = await Submit(new Pirep
         {
-            local.Stop();
-            Directory.Delete(dir, true);
-        }
-    }
+            Complete = true, Category = AircraftCategory.Helicopter, AircraftName = "H145", Registration = "HB-ZDA",
+            DeclaredDeparture = "LSGG", DeclaredArrival = "LSGG", FlightTimeMinutes = 20, BlockTimeMinutes = 25,
+            LandingZones = { new LandingZone { Name = "Versoix", Latitude = 46.29385, Longitude = 6.15982 } },
+            Legs = { new FlightLeg(), new FlightLeg() },
+            Landings = { Touchdown(46.29385, 6.15982, -250), Touchdown(lsgg.Latitude, lsgg.Longitude, -120) },
+        });
+        Assert.Empty(hop["checks"]!.AsArray());
+        Assert.Equal("Clean", hop["confidence"]!.GetValue<string>());
+        Assert.Equal(new[] { -120 }, hop["landings"]!.AsArray().Select(l => l!.GetValue<int>()));
+
+        // An interrupted airliner flight with an unknown registration, more flight than block time
+        // and its touchdown back at Geneva instead of Zurich.
+        var bad = await Submit(new Pirep
+        {
+            Complete = false, AircraftName = "A320", Registration = "HB-XXX", DeclaredDeparture = "LSGG", DeclaredArrival = "LSZH",
+            FlightTimeMinutes = 60, BlockTimeMinutes = 50, Legs = { new FlightLeg() },
+            Landings = { Touchdown(lsgg.Latitude, lsgg.Longitude, -200) },
+        });
+        var checks = bad["checks"]!.AsArray().Select(c => (c!["level"]!.GetValue<string>(), c["message"]!.GetValue<string>())).ToList();
+        Assert.Equal(4, checks.Count);
+        Assert.Contains(("warning", "Registration HB-XXX unknown for A320."), checks);
+        Assert.Contains(("warning", "Flight ended before engine shutdown."), checks);
+        Assert.Contains(("critical", "Flight time exceeds block time."), checks);
+        Assert.Contains(checks, c => c.Item1 == "critical" && c.Item2.StartsWith("Final touchdown 1") && c.Item2.EndsWith("NM from the declared arrival (LSZH)."));
+        Assert.Equal(("Suspicious", 2, 2), (bad["confidence"]!.GetValue<string>(), bad["critical"]!.GetValue<int>(), bad["warnings"]!.GetValue<int>()));
+        Assert.Equal(new[] { -200 }, bad["landings"]!.AsArray().Select(l => l!.GetValue<int>()));
+    });
 
     [Fact]
     public void ValidateConfigRefusesBadInputAndNormalisesTheRest()

@@ -13,7 +13,7 @@ namespace PelroLin.Tests;
 public class TrialDataTests
 {
     /// <summary>Starts the trial server and signs in as WebServer.TrialAsync does.</summary>
-    private static async Task WithTrialAsync(Func<ServerClient, Task> body)
+    internal static async Task WithTrialAsync(Func<ServerClient, Task> body)
     {
         var dir = Directory.CreateTempSubdirectory("pelrolin-trial-").FullName;
         var probe = new TcpListener(IPAddress.Loopback, 0);
