@@ -34,6 +34,12 @@ public sealed class Keyframes
 
     public bool Has(string name) => _tracks.ContainsKey(name);
 
+    /// <summary>Every name the file holds, in the order they first appear.</summary>
+    public IEnumerable<string> Names => _tracks.Keys;
+
+    /// <summary>All the values a name takes, in time order.</summary>
+    public IEnumerable<JsonElement> Values(string name) => _tracks[name].Select(k => k.Value);
+
     /// <summary>The value of a name at time t: a number interpolated, anything else held. Null when the
     /// file never names it.</summary>
     public JsonElement? At(string name, double t)

@@ -32,24 +32,15 @@ const string RunningTime = "sim/time/total_running_time_sec";
 var flight = Keyframes.Load(file);
 // Every name the file holds, plus the running time that follows t, gets an id (its rank + 1) and a
 // value type from its JSON values: strings are "data", whole numbers "int", others "double".
-var types = new Dictionary<string, string>();
-var names = new List<string>();
-foreach (var line in File.ReadLines(file).Where(l => !string.IsNullOrWhiteSpace(l)))
+static string TypeOf(JsonElement v) => v.ValueKind switch
 {
-    using var doc = JsonDocument.Parse(line);
-    foreach (var p in doc.RootElement.EnumerateObject().Where(p => p.Name != "t"))
-    {
-        var type = p.Value.ValueKind switch
-        {
-            JsonValueKind.String => "data",
-            JsonValueKind.Array => p.Value.EnumerateArray().All(e => e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out _)) ? "int_array" : "float_array",
-            _ => p.Value.ValueKind == JsonValueKind.Number && p.Value.TryGetInt32(out _) ? "int" : "double",
-        };
-        if (!types.TryGetValue(p.Name, out var was)) names.Add(p.Name);
-        // One fractional value makes the whole dataref fractional.
-        types[p.Name] = was is null || was.StartsWith("int") ? type : was;
-    }
-}
+    JsonValueKind.String => "data",
+    JsonValueKind.Array => v.EnumerateArray().All(e => e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out _)) ? "int_array" : "float_array",
+    _ => v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out _) ? "int" : "double",
+};
+// One fractional value makes the whole dataref fractional.
+var types = flight.Names.ToDictionary(n => n, n => flight.Values(n).Select(TypeOf).Aggregate((was, type) => was.StartsWith("int") ? type : was));
+var names = flight.Names.ToList();
 if (!types.ContainsKey(RunningTime)) { names.Add(RunningTime); types[RunningTime] = "double"; }
 var ids = names.Select((n, i) => (n, Id: (long)i + 1)).ToDictionary(x => x.n, x => x.Id);
 
