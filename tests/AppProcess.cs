@@ -74,6 +74,19 @@ public sealed partial class AppProcess : IDisposable
             : throw new HttpRequestException($"{method} {path} answered {status}: {json?.ToJsonString()}");
     }
 
+    /// <summary>Plays a flight file on the X-Plane stand-in at the port the app follows, until the app
+    /// reports flight <paramref name="id"/> finished.</summary>
+    public async Task PlayUntilFinishedAsync(string id, int xplanePort, string flightFile, int speed, int seconds)
+    {
+        using var standIn = Child.Start(StubDll("XPlaneWebApi"), ["--port", xplanePort.ToString(), "--speed", speed.ToString(), flightFile]);
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while ((await GetAsync("/api/state"))!["finishedPirepId"]?.GetValue<string>() != id)
+        {
+            if (DateTime.UtcNow > until) throw new TimeoutException("The flight did not finish.\n" + Output + standIn.Output);
+            await Task.Delay(200);
+        }
+    }
+
     /// <summary>Stops the app as Ctrl+C does and keeps its data folder until Dispose.</summary>
     public void Stop() => _child.Stop();
 

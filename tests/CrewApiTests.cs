@@ -52,13 +52,7 @@ public sealed class CrewApp : IAsyncLifetime
     {
         var started = await App.PostAsync("/api/flights/start", new { charter = true, code = "HOP", aircraft = "H145", registration = "HB-ZDA", departure = "LSGG", arrival });
         var id = started!["state"]!.GetValue<string>();
-        using var standIn = AppProcess.Child.Start(AppProcess.StubDll("XPlaneWebApi"), ["--port", _xplanePort.ToString(), "--speed", "32", _hopFile]);
-        var until = DateTime.UtcNow.AddSeconds(30);
-        while ((await App.GetAsync("/api/state"))!["finishedPirepId"]?.GetValue<string>() != id)
-        {
-            if (DateTime.UtcNow > until) throw new TimeoutException("The hop did not finish.\n" + App.Output + standIn.Output);
-            await Task.Delay(200);
-        }
+        await App.PlayUntilFinishedAsync(id, _xplanePort, _hopFile, 32, 30);
         return id;
     }
 

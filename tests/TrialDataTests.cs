@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using PelroLin.App;
 using PelroLin.Tracker.Core;
 using Xunit;
@@ -16,11 +14,7 @@ public class TrialDataTests
     internal static async Task WithTrialAsync(Func<ServerClient, Task> body)
     {
         var dir = Directory.CreateTempSubdirectory("pelrolin-trial-").FullName;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var local = new LocalServer(dir, port, _ => { });
+        var local = new LocalServer(dir, AppProcess.FreePort(), _ => { });
         try
         {
             Assert.True(local.Start());

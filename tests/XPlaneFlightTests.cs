@@ -74,14 +74,7 @@ public class XPlaneFlightTests
             var id = started!["state"]!.GetValue<string>();
 
             // The stand-in starts after the flight, so the app's next connection plays it from t = 0.
-            using var standIn = AppProcess.Child.Start(AppProcess.StubDll("XPlaneWebApi"),
-                ["--port", xplanePort.ToString(), "--speed", "60", flightFile]);
-            var until = DateTime.UtcNow.AddSeconds(60);
-            while ((await app.GetAsync("/api/state"))!["finishedPirepId"]?.GetValue<string>() != id)
-            {
-                if (DateTime.UtcNow > until) throw new TimeoutException("The flight did not finish.\n" + app.Output + standIn.Output);
-                await Task.Delay(250);
-            }
+            await app.PlayUntilFinishedAsync(id, xplanePort, flightFile, 60, 60);
 
             var file = Directory.GetFiles(Path.Combine(app.DataDir, "Vols"), "pirep.json", SearchOption.AllDirectories).Single();
             var pirep = JsonSerializer.Deserialize<Pirep>(File.ReadAllText(file), TrackerJson.Options)!;
