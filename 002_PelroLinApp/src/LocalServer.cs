@@ -994,7 +994,7 @@ public sealed class LocalServer
         // seule) pour les lieux qu'il ne connaît pas.
         var via = Text(b["via"], 12);
         var config = WithAirports(CompanyOf(me).Config,
-                                  Upper(p["declaredDeparture"]), Upper(p["declaredArrival"]), via);
+                                  Upper(p["declaredDeparture"]), Upper(p["declaredArrival"]), via?.ToUpperInvariant());
         var zones = LandingZones(p);
         var stops = StopPoints(config, via, zones);
         var places = config["places"] as JsonObject ?? new JsonObject();
@@ -1441,7 +1441,7 @@ public sealed class LocalServer
         {
             var s = b["status"]?.ToString();
             if (s is not ("active" or "suspended")) throw Fail(400, "Unknown status.");
-            if (t.Id == me.Id) throw Fail(400, "You cannot suspend your own account.");
+            if (t.Id == me.Id && s == "suspended") throw Fail(400, "You cannot suspend your own account.");
             // Only "active" or "suspended" can be set. Lifting a suspension gives "active" if a
             // password is set, or "invited" if the invite was never used. Setting "active" on an
             // account that is not suspended leaves its status as it is.
