@@ -506,8 +506,13 @@ public sealed class FlightTracker
 
         PhaseChanged?.Invoke(previous, next, s);
 
-        // Final closing of open events and any hover in progress.
-        if (IsComplete) GetPirep(true);
+        // Final closing of open events and any hover in progress, at the time of this arrival
+        // sample: Process only stores it as _prev after the phase update.
+        if (IsComplete)
+        {
+            _prev = s;
+            GetPirep(true);
+        }
     }
 
     // --- Hover ---
