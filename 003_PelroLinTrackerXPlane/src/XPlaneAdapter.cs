@@ -131,6 +131,8 @@ public sealed class XPlaneAdapter : ISimulatorAdapter
         catch (HttpRequestException ex)
         { throw new XPlaneException($"X-Plane is not responding at {_options.BaseUrl}. Check that X-Plane 12 (12.1.1 or later) is running " +
                                     $"and that \"Disable Incoming Traffic\" is not ticked in Settings > Network.", ex); }
+        // Disposes the response and its content on every path below.
+        using var disposeResponse = response;
         // 403 is reported separately because it points to the Network setting rather than to
         // X-Plane not running.
         if (response.StatusCode == HttpStatusCode.Forbidden)
