@@ -87,7 +87,7 @@ public class CrewApiTests(CrewApp fx)
     public async Task J3_WindowCarriesTheRunTokenAndTheApiAnswersOnlyWithIt()
     {
         using var http = new HttpClient { BaseAddress = App.Url };
-        var source = File.ReadAllText(Path.Combine(AppProcess.RepoRoot, "002_PelroLinApp", "wwwroot", "index.html"));
+        var source = File.ReadAllText(Path.Combine(AppProcess.RepoRoot, "PelroLin.App", "wwwroot", "index.html"));
         Assert.Equal(source.Replace("__HR_TOKEN__", App.Token), await http.GetStringAsync("/"));
         Assert.Equal(HttpStatusCode.Forbidden, (await http.GetAsync("/api/session")).StatusCode);
         Assert.True((await App.GetAsync("/api/session"))!["signedIn"]!.GetValue<bool>());
