@@ -203,10 +203,10 @@ public sealed class XPlaneAdapter : ISimulatorAdapter
         var psi = Num("psi");
         var vx = Num("vx");          // m/s, +Z du repère aéronef X-Plane = axe avant fuselage
         var vz = Num("vz");          // m/s, idem (+X = arrière fuselage)
-        var sin = Geo.ToRad(psi);
+        var psiRad = Geo.ToRad(psi);
         // Rotation body→horizontal par le cap (projection 2D du vecteur vitesse).
-        var northMs = vx * Math.Sin(sin) - vz * Math.Cos(sin);
-        var eastMs = vx * Math.Cos(sin) + vz * Math.Sin(sin);
+        var northMs = vx * Math.Sin(psiRad) - vz * Math.Cos(psiRad);
+        var eastMs = vx * Math.Cos(psiRad) + vz * Math.Sin(psiRad);
 
         var engRunning = IntArray("eng_running");
         // Without a count value, every entry in the running array counts as an engine.
@@ -219,21 +219,21 @@ public sealed class XPlaneAdapter : ISimulatorAdapter
 
         // Metres become feet (×3.28084) and m/s become knots (×1.943844). For example, elev 1000 m
         // gives 3280.84 ft. IsHelicopter stays null if that value never arrived.
-        var s = new SimSample
+        return new SimSample
         {
             UtcTime = Now(),
             Latitude = Num("lat"),
             Longitude = Num("lon"),
-            AltitudeMslFt = Num("elev") * 3.28084,
-            AltitudeAglFt = Num("agl") * 3.28084,
+            AltitudeMslFt = Num("elev") * Geo.FeetPerMeter,
+            AltitudeAglFt = Num("agl") * Geo.FeetPerMeter,
             IndicatedAirspeedKt = Num("ias"),
-            GroundSpeedKt = Num("gs") * 1.943844,
+            GroundSpeedKt = Num("gs") * Geo.KnotsPerMeterPerSecond,
             HeadingTrueDeg = Geo.NormalizeBearing(psi),
             VerticalSpeedFpm = Num("vs"),
             PitchDeg = Num("theta"),
             RollDeg = Num("phi"),
-            ForwardSpeedKt = northMs * 1.943844,
-            LateralSpeedKt = eastMs * 1.943844,
+            ForwardSpeedKt = northMs * Geo.KnotsPerMeterPerSecond,
+            LateralSpeedKt = eastMs * Geo.KnotsPerMeterPerSecond,
             GForce = Num("g", 1),
             OnGround = Num("onground") != 0,
             FuelKg = Num("fuel"),
@@ -252,7 +252,6 @@ public sealed class XPlaneAdapter : ISimulatorAdapter
             Registration = Text("tail"),
             IsHelicopter = _values.ContainsKey("is_helicopter") ? Num("is_helicopter") != 0 : null,
         };
-        return s;
     }
 
     private DateTime Now()
