@@ -647,7 +647,7 @@ public sealed class LocalServer
         foreach (var (k, v) in c["places"] as JsonObject ?? new JsonObject())
         {
             var code = k.Trim().ToUpperInvariant();
-            if (!Regex.IsMatch(code, "^[A-Z0-9_-]{2,12}$")) throw Fail(400, "Invalid place code: " + k);
+            if (!PlaceCode.IsMatch(code)) throw Fail(400, "Invalid place code: " + k);
             var lat = Num(v?["latitude"]);
             var lon = Num(v?["longitude"]);
             // Latitude must be within ±90 and longitude within ±180, both given as JSON numbers.
@@ -1124,7 +1124,7 @@ public sealed class LocalServer
         // Only the first 5 entries are read, and those with missing or out-of-range coordinates
         // are then skipped, so fewer than 5 zones can result. An unnamed zone is named from its
         // position among the kept zones, e.g. "LZ 2".
-        foreach (var z in zs.Take(5))
+        foreach (var z in zs.Take(WebServer.MaxLandingZones))
         {
             var lat = Num(z?["latitude"]);
             var lon = Num(z?["longitude"]);
@@ -1206,7 +1206,7 @@ public sealed class LocalServer
         // Haversine formula. Min(1, …) keeps rounding from pushing Asin past its domain.
         var a = Math.Pow(Math.Sin(R(lat2 - lat1) / 2), 2) + Math.Cos(R(lat1)) * Math.Cos(R(lat2)) * Math.Pow(Math.Sin(R(lon2 - lon1) / 2), 2);
         // Earth radius 6,371 km and 1,852 m per NM. One degree of latitude gives about 60.0 NM.
-        return 6371000.0 * 2 * Math.Asin(Math.Min(1, Math.Sqrt(a))) / 1852.0;
+        return 6371000.0 * 2 * Math.Asin(Math.Min(1, Math.Sqrt(a))) / Tracker.Core.Geo.MetersPerNm;
     }
 
     private JsonObject Review(LocalUser me, string id, JsonObject b)

@@ -18,7 +18,7 @@ internal class Program
         string dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "PelroLin");
         var xplaneUrl = new Uri("http://localhost:8086");
         int port = 0; // 0 = automatic free port
-        int localPort = 47390; // local server port
+        int localPort = LocalServer.DefaultPort; // local server port
         string? localSetupKey = null; // local setup key (optional)
         bool simClock = false;
         bool openWindow = true;

@@ -176,11 +176,10 @@ public sealed class ServerClient
     }
 
     private async Task<JsonObject?> SendAsync(HttpMethod method, string path, JsonNode? body = null,
-        string? token = "session", string? serverOverride = null)
+        string? token = SessionToken, string? serverOverride = null)
     {
-        // The default "session" is a marker that means "use the saved token" and must stay equal
-        // to SessionToken. A null token sends no Authorization header, and any other value is sent
-        // as it is.
+        // The default SessionToken is a marker that means "use the saved token". A null token sends
+        // no Authorization header, and any other value is sent as it is.
         var response = await SendRawAsync(method, path, body, token == SessionToken ? Session.Token : token, serverOverride);
         // A non-object or empty body becomes an empty object, so callers get {} rather than null.
         return response as JsonObject ?? [];
