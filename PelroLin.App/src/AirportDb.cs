@@ -41,9 +41,9 @@ public static class AirportDb
         return All.Value.Values
             .Where(a => Math.Abs(a.Latitude - lat) <= dLat && Math.Abs(a.Longitude - lon) <= dLon
                         && (filter is null || filter(a)))
-            .Select(a => (a, Geo.DistanceNm(lat, lon, a.Latitude, a.Longitude)))
-            .Where(x => x.Item2 <= maxNm)
-            .OrderBy(x => x.Item2)
+            .Select(a => (Airport: a, NauticalMiles: Geo.DistanceNm(lat, lon, a.Latitude, a.Longitude)))
+            .Where(x => x.NauticalMiles <= maxNm)
+            .OrderBy(x => x.NauticalMiles)
             .ToList();
     }
 

@@ -53,13 +53,13 @@ public static class MissionGenerator
         // Skips a hospital within 0.5 NM of the scene. If none qualifies, any 'H' site within 30
         // NM is tried.
         var via = AirportDb.Nearby(lat, lon, 40, IsHospital).FirstOrDefault(h => h.NauticalMiles > 0.5);
-        if (via.Item1 == null) via = AirportDb.Nearby(lat, lon, 30, a => a.Type == 'H').FirstOrDefault(h => h.NauticalMiles > 0.5);
-        var airport = via.Item1;
+        if (via.Airport == null) via = AirportDb.Nearby(lat, lon, 30, a => a.Type == 'H').FirstOrDefault(h => h.NauticalMiles > 0.5);
+        var airport = via.Airport;
         // A hospital within 1 NM of base counts as the base itself, so the flight just returns.
         if (airport != null && Geo.DistanceNm(airport.Latitude, airport.Longitude, b.Latitude, b.Longitude) < 1) airport = null;
         // With no hospital the trip is out and back (2 x distance). Otherwise it is scene leg +
         // scene-to-hospital + hospital-to-base, e.g. 10 + 6 + 8 = 24 NM.
-        var total = distance + (airport == null ? distance : via.Item2 + Geo.DistanceNm(airport.Latitude, airport.Longitude, b.Latitude, b.Longitude));
+        var total = distance + (airport == null ? distance : via.NauticalMiles + Geo.DistanceNm(airport.Latitude, airport.Longitude, b.Latitude, b.Longitude));
         var site = sites[rnd.Next(sites.Length)];
         var briefing = $"{type}. {site} Fly from {baseCode} to the scene ({distance:0} NM), land at the LZ, " +
             (airport == null ? "then return to base." : $"transport the patient to {airport.Name} ({airport.Code}), then return to {baseCode}.") +
@@ -75,10 +75,10 @@ public static class MissionGenerator
         // a drop-off.
         var local = AirportDb.Nearby(b.Latitude, b.Longitude, 60, IsHospital).Where(x => x.NauticalMiles >= 2).ToList();
         if (local.Count < 2) return null;
-        var from = local[rnd.Next(local.Count)].Item1;
+        var from = local[rnd.Next(local.Count)].Airport;
         // The drop-off needs a different code and must be 5 NM or more from the pickup. Ordering
         // by random keys picks one at random.
-        var to = local.Select(x => x.Item1).Where(x => x.Code != from.Code && Geo.DistanceNm(x.Latitude, x.Longitude, from.Latitude, from.Longitude) >= 5)
+        var to = local.Select(x => x.Airport).Where(x => x.Code != from.Code && Geo.DistanceNm(x.Latitude, x.Longitude, from.Latitude, from.Longitude) >= 5)
             .OrderBy(_ => rnd.Next()).FirstOrDefault();
         if (to == null) return null;
         var d1 = Geo.DistanceNm(b.Latitude, b.Longitude, from.Latitude, from.Longitude);
@@ -104,7 +104,7 @@ public static class MissionGenerator
         // Only charters may also use 'S' airports.
         Func<Airport, bool> acceptsRunway = type == "Business charter" ? a => a.Type == 'L' || a.Type == 'M' || a.Type == 'S' : a => a.Type == 'L' || a.Type == 'M';
         // Keeps four-character codes between min and max NM.
-        var destinations = AirportDb.Nearby(b.Latitude, b.Longitude, max, acceptsRunway).Where(x => x.NauticalMiles >= min && x.Item1.Code.Length == 4).ToList();
+        var destinations = AirportDb.Nearby(b.Latitude, b.Longitude, max, acceptsRunway).Where(x => x.NauticalMiles >= min && x.Airport.Code.Length == 4).ToList();
         if (destinations.Count == 0) return null;
         var (airport, distance) = destinations[rnd.Next(destinations.Count)];
         // The upper bounds are exclusive: cargo 800-8999 kg, charter 2-8, passengers 20-169.
