@@ -528,7 +528,7 @@ public sealed class LocalServer
                 ["distanceNm"] = Math.Round(accepted.Sum(p => p.DistanceNm ?? 0)),
                 ["flightsLast30Days"] = accepted.Count(p => string.CompareOrdinal(p.FlightDate, since) >= 0),
                 ["helicopterFlights"] = accepted.Count(p => p.Category == "Helicopter"),
-                ["averageTouchdownFpm"] = landingCount > 0 ? Math.Round(accepted.Sum(p => (double)p.LandingSum) / landingCount) : null,
+                ["averageTouchdownFpm"] = landingCount > 0 ? Math.Round(accepted.Sum(p => p.LandingSum) / landingCount) : null,
                 ["fleet"] = (config["fleet"] as JsonArray ?? new JsonArray()).Sum(f => (f?["registrations"] as JsonArray)?.Count ?? 0),
                 ["topAircraft"] = new JsonArray(accepted.Where(p => p.Aircraft is not null).GroupBy(p => p.Aircraft!)
                     .OrderByDescending(g => g.Count()).Take(3)
@@ -1282,7 +1282,7 @@ public sealed class LocalServer
             {
                 ["hoursMinutes"] = accepted.Sum(x => x.FlightMinutes),
                 ["flights"] = accepted.Count,
-                ["averageTouchdownFpm"] = landingCount > 0 ? (JsonNode)(accepted.Sum(x => (double)x.LandingSum) / landingCount) : null,
+                ["averageTouchdownFpm"] = landingCount > 0 ? (JsonNode)(accepted.Sum(x => x.LandingSum) / landingCount) : null,
                 ["acceptanceRate"] = accepted.Count + rejected > 0 ? (JsonNode)((double)accepted.Count / (accepted.Count + rejected)) : null,
                 ["pending"] = all.Count(x => x.Status == "Pending"),
             },
