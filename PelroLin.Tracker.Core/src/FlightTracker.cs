@@ -353,8 +353,6 @@ public sealed class FlightTracker
     /// </summary>
     private void ClassifyLanding(LandingReport landing)
     {
-        var tol = PlaceToleranceNm;
-
         // The arrival zone wins over stops and uses its own tolerance.
         if (ArrivalPoint is (double lat, double lon) && Geo.DistanceNm(landing.Latitude, landing.Longitude, lat, lon) <= ArrivalToleranceNm)
         {
@@ -364,7 +362,7 @@ public sealed class FlightTracker
 
         // The nearest stop within tolerance. Stops beyond it are ignored.
         var stop = Stops.Select(x => (Stop: x, Dist: Geo.DistanceNm(landing.Latitude, landing.Longitude, x.Latitude, x.Longitude)))
-            .Where(x => x.Dist <= tol)
+            .Where(x => x.Dist <= PlaceToleranceNm)
             .OrderBy(x => x.Dist)
             .Select(x => x.Stop)
             .FirstOrDefault();

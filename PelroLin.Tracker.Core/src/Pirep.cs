@@ -106,5 +106,5 @@ public sealed class Pirep
     public List<FlightEvent> Events { get; set; } = new();
 
     /// <summary>Tracker version that generated this flight - traceability.</summary>
-    public string TrackerVersion { get; init; } = PelroLin.Tracker.Core.TrackerInfo.Version;
+    public string TrackerVersion { get; init; } = TrackerInfo.Version;
 }
