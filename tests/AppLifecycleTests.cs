@@ -5,7 +5,7 @@ using Xunit;
 
 namespace PelroLin.Tests;
 
-/// <summary>Starting and stopping the app (J2) and signing in and out of it (J4), each on its own
+/// <summary>Starting and stopping the app and signing in and out of it, each on its own
 /// started app.</summary>
 public class AppLifecycleTests
 {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PelroLin.Tests;
 
-/// <summary>J17: the company server of the app started with --local-setup-key, called on its own port
+/// <summary>The company server of the app started with --local-setup-key, called on its own port
 /// as a company administrator calls it.</summary>
 [Collection("crew app")]
 public class CompanyServerTests(CrewApp fx)

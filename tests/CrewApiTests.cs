@@ -76,7 +76,7 @@ public sealed class CrewApp : IAsyncLifetime
 [CollectionDefinition("crew app")]
 public sealed class CrewAppCollection : ICollectionFixture<CrewApp>;
 
-/// <summary>The crew window's /api routes (J3, J6, J7, J10, J13-J16), called as the window calls them.</summary>
+/// <summary>The crew window's /api routes, called as the window calls them.</summary>
 [Collection("crew app")]
 public class CrewApiTests(CrewApp fx)
 {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace PelroLin.Tests;
 
-/// <summary>J12 through the SimConnect stand-in, which reads its flight from SIMCONNECT_STANDIN_FLIGHT
+/// <summary>MSFS through the SimConnect stand-in, which reads its flight from SIMCONNECT_STANDIN_FLIGHT
 /// (process-wide, so these tests share one class and run one after another).</summary>
 public class MsfsTests
 {

@@ -5,7 +5,7 @@ using Xunit;
 namespace PelroLin.Tests;
 
 /// <summary>
-/// Trial company (J5), airport database (J8), missions (J9) and the trial administrator's profile,
+/// Trial company, airport database, missions and the trial administrator's profile,
 /// through the classes the program joins for them.
 /// </summary>
 public class TrialDataTests

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PelroLin.Tests;
 
-/// <summary>J11: a flight flown with X-Plane 12, here its stand-in in stubs/ playing a keyframe file
+/// <summary>A flight flown with X-Plane 12, here its stand-in in stubs/ playing a keyframe file
 /// fast, followed by the app started as a user starts it.</summary>
 public class XPlaneFlightTests
 {
